@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace TelraTor.Handkasse.Backoffice.Views;
+
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// Has no code-behind logic; only loads the XAML layout.
+    /// </summary>
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}
