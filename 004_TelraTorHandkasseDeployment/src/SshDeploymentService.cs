@@ -38,7 +38,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 			return await Task.Run(() =>
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				if (targetMode == DeploymentTargetMode.PhpSftp)
+				if (targetMode == DeploymentTargetMode.SftpWebHosting)
 				{
 					using var sftp = new SftpClient(CreateConnectionInfo(settings));
 					ConfigureHostKeyValidation(sftp, settings);
@@ -161,7 +161,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 				return DeploymentResult.Failure(["Das ausgewählte Verzeichnis ist kein TelraTor.Handkasse-PHP-Webpaket (index.php bzw. setup/index.php fehlt)."]);
 			}
 
-			string targetModeName = profile.Application.TargetMode == DeploymentTargetMode.PhpSftp ? "SFTP" : "SSH";
+			string targetModeName = profile.Application.TargetMode == DeploymentTargetMode.SftpWebHosting ? "SFTP" : "SSH";
 			progress?.Report(new DeploymentProgress(15, "Server", $"{targetModeName}-Verbindung wird geprüft."));
 			ConnectivityResult serverResult = await TestServerAsync(profile.Server, profile.Application.TargetMode, cancellationToken);
 			if (!serverResult.Succeeded)
@@ -170,7 +170,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 			}
 
 			messages.Add(serverResult.Message);
-			if (profile.Application.TargetMode == DeploymentTargetMode.PhpSftp)
+			if (profile.Application.TargetMode == DeploymentTargetMode.SftpWebHosting)
 			{
 				progress?.Report(new DeploymentProgress(22, "Zuordnung", "SFTP-Zielverzeichnis und öffentliche URL werden abgeglichen."));
 				string configuredTarget = NormalizeRemotePath(profile.Application.RemoteTargetFolder);
