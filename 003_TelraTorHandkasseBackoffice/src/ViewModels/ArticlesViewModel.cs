@@ -40,8 +40,8 @@ public sealed class ArticlesViewModel : ObservableObject, IAsyncActivatable
         ArticlesView = CollectionViewSource.GetDefaultView(Articles);
         ArticlesView.Filter = FilterArticle;
 
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exception: ShowException);
-        NewArticleCommand = new AsyncRelayCommand(NewArticleAsync, exception: ShowException);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exceptionHandler: ShowException);
+        NewArticleCommand = new AsyncRelayCommand(NewArticleAsync, exceptionHandler: ShowException);
         EditArticleCommand = new AsyncRelayCommand(EditArticleAsync, () => SelectedArticle is not null, ShowException);
         DeleteArticleCommand = new AsyncRelayCommand(DeleteArticleAsync, () => SelectedArticle is not null, ShowException);
         SaveArticleCommand = new AsyncRelayCommand(SaveArticleAsync, CanSaveArticle, ShowException);

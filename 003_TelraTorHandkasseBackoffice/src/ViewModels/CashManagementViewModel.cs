@@ -79,17 +79,17 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
         _selectedType = Types[0];
         // All commands route exceptions to ShowException, so API failures appear as an error
         // dialog with the exception message.
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, error: ShowException);
-        NewEntryCommand = new AsyncRelayCommand(NewEntryAsync, error: ShowException);
-        EditOpeningBalanceCommand = new AsyncRelayCommand(EditOpeningBalanceAsync, error: ShowException);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exceptionHandler: ShowException);
+        NewEntryCommand = new AsyncRelayCommand(NewEntryAsync, exceptionHandler: ShowException);
+        EditOpeningBalanceCommand = new AsyncRelayCommand(EditOpeningBalanceAsync, exceptionHandler: ShowException);
         DeleteEntryCommand = new AsyncRelayCommand(
             DeleteEntryAsync,
             () => SelectedEntry?.CanDelete == true,
-            error: ShowException);
+            exceptionHandler: ShowException);
         OpenEntryCommand = new AsyncRelayCommand(
             OpenEntryAsync,
             () => SelectedEntry is not null,
-            error: ShowException);
+            exceptionHandler: ShowException);
     }
 
     public ObservableCollection<CashEntryDto> Entries { get; } = new();

@@ -40,12 +40,12 @@ public sealed class MembersViewModel : ObservableObject, IAsyncActivatable
         MembersView = CollectionViewSource.GetDefaultView(Members);
         MembersView.Filter = FilterMember;
 
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, onError: ShowException);
-        NewCommand = new AsyncRelayCommand(NewMemberAsync, onError: ShowException);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exceptionHandler: ShowException);
+        NewCommand = new AsyncRelayCommand(NewMemberAsync, exceptionHandler: ShowException);
         EditCommand = new AsyncRelayCommand(EditMemberAsync, () => SelectedMember is not null, ShowException);
         DeleteCommand = new AsyncRelayCommand(DeleteMemberAsync, () => SelectedMember is not null, ShowException);
-        ImportCsvCommand = new AsyncRelayCommand(ImportCsvAsync, onError: ShowException);
-        CheckDuplicatesCommand = new AsyncRelayCommand(CheckDuplicatesAsync, onError: ShowException);
+        ImportCsvCommand = new AsyncRelayCommand(ImportCsvAsync, exceptionHandler: ShowException);
+        CheckDuplicatesCommand = new AsyncRelayCommand(CheckDuplicatesAsync, exceptionHandler: ShowException);
     }
 
     public ObservableCollection<MemberDto> Members { get; } = new();

@@ -26,12 +26,12 @@ public sealed class PayPalViewModel : ObservableObject, IAsyncActivatable
         _apiClient = apiClient;
         _dialogService = dialogService;
 
-        LoadTransactionsCommand = new AsyncRelayCommand(LoadTransactionsAsync, onException: ShowException);
+        LoadTransactionsCommand = new AsyncRelayCommand(LoadTransactionsAsync, exceptionHandler: ShowException);
         ImportTransactionCommand = new AsyncRelayCommand(
             ImportSelectedAsync,
             () => SelectedTransaction is { CanImport: true, IsImported: false },
             ShowException);
-        RefreshOpenSalesCommand = new AsyncRelayCommand(LoadOpenSalesAsync, onException: ShowException);
+        RefreshOpenSalesCommand = new AsyncRelayCommand(LoadOpenSalesAsync, exceptionHandler: ShowException);
     }
 
     public string StatusText

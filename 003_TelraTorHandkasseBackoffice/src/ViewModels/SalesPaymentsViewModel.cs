@@ -57,10 +57,10 @@ public sealed class SalesPaymentsViewModel : ObservableObject, IAsyncActivatable
         _apiClient = apiClient;
         _dialogService = dialogService;
 
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exception: ShowException);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, exceptionHandler: ShowException);
         NewSaleCommand = new AsyncRelayCommand(
             NewSaleAsync,
-            exception: ShowException);
+            exceptionHandler: ShowException);
 
         EditSaleCommand = new AsyncRelayCommand(
             EditSaleAsync,
@@ -79,7 +79,7 @@ public sealed class SalesPaymentsViewModel : ObservableObject, IAsyncActivatable
 
         NewPaymentCommand = new AsyncRelayCommand(
             NewPaymentAsync,
-            exception: ShowException);
+            exceptionHandler: ShowException);
 
         EditPaymentCommand = new AsyncRelayCommand(
             EditPaymentAsync,
