@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         Loaded += async (_, _) =>
         {
             await _viewModel.RefreshWebApiStatusAsync();
-            await _viewModel.CheckForUpdatesAsync(silentWhenNoUpdate: true);
+            await _viewModel.CheckForUpdatesAsync(silent: true);
         };
         // Local state is saved on every close, whatever the close path.
         Closing += (_, _) => _viewModel.SaveLocalState();

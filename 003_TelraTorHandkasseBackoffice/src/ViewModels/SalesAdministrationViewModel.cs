@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
-using TelraTor.Handkasse.Backoffice.Configuration;
 using TelraTor.Handkasse.Backoffice.Services;
 
 namespace TelraTor.Handkasse.Backoffice.ViewModels;
