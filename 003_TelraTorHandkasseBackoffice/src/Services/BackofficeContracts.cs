@@ -22,6 +22,138 @@ public sealed class HandkasseApiException : Exception
 
 
 /// <summary>
+/// List answers of the Web-API carry their rows under "items".
+/// </summary>
+public sealed class ListResponse<T>
+{
+    [JsonPropertyName("items")]
+    public List<T> Items { get; set; } = new();
+}
+
+public sealed class MemberDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("member_number")]
+    public string? MemberNumber { get; set; }
+
+    [JsonPropertyName("external_id")]
+    public string? ExternalId { get; set; }
+
+    [JsonPropertyName("first_name")]
+    public string FirstName { get; set; } = string.Empty;
+
+    [JsonPropertyName("last_name")]
+    public string LastName { get; set; } = string.Empty;
+
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+
+    [JsonPropertyName("paypal_email")]
+    public string? PaypalEmail { get; set; }
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; }
+
+    /// <summary>
+    /// First and last name joined by a space; a blank part is left out.
+    /// </summary>
+    public string DisplayName =>
+        string.Join(" ", new[] { FirstName, LastName }.Where(value => !string.IsNullOrWhiteSpace(value)));
+}
+
+public sealed class MemberEditRequest
+{
+    /// <summary>
+    /// Not serialized: the member id travels in the route, zero creates a new member.
+    /// </summary>
+    [JsonIgnore]
+    public long Id { get; set; }
+
+    [JsonPropertyName("member_number")]
+    public string? MemberNumber { get; set; }
+
+    [JsonPropertyName("external_id")]
+    public string? ExternalId { get; set; }
+
+    [JsonPropertyName("first_name")]
+    public string FirstName { get; set; } = string.Empty;
+
+    [JsonPropertyName("last_name")]
+    public string LastName { get; set; } = string.Empty;
+
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+
+    [JsonPropertyName("paypal_email")]
+    public string? PaypalEmail { get; set; }
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; } = true;
+}
+
+public sealed class MemberImportResultDto
+{
+    [JsonPropertyName("inserted")]
+    public int Inserted { get; set; }
+
+    [JsonPropertyName("updated")]
+    public int Updated { get; set; }
+
+    [JsonPropertyName("matched_by_email")]
+    public int MatchedByEmail { get; set; }
+
+    [JsonPropertyName("auto_numbered")]
+    public int AutoNumbered { get; set; }
+
+    [JsonPropertyName("skipped")]
+    public int Skipped { get; set; }
+
+    [JsonPropertyName("errors")]
+    public List<string> Errors { get; set; } = new();
+}
+
+public sealed class MemberDuplicateGroupDto
+{
+    [JsonPropertyName("display_name")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+
+    [JsonPropertyName("members")]
+    public List<MemberDuplicateRowDto> Members { get; set; } = new();
+}
+
+/// <summary>
+/// One record of a duplicate group with the movements that a merge carries over.
+/// </summary>
+public sealed class MemberDuplicateRowDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("member_number")]
+    public string? MemberNumber { get; set; }
+
+    [JsonPropertyName("sale_count")]
+    public int SaleCount { get; set; }
+
+    [JsonPropertyName("payment_count")]
+    public int PaymentCount { get; set; }
+
+    [JsonPropertyName("donation_count")]
+    public int DonationCount { get; set; }
+}
+
+/// <summary>
 /// The member with KeepId survives; the members in DuplicateIds are merged into it. An empty list
 /// is sent as an empty array, never null.
 /// </summary>
@@ -49,6 +181,85 @@ public sealed class MemberMergeResultDto
 
     [JsonPropertyName("merged_ids")]
     public List<long> MergedIds { get; set; } = new();
+}
+
+public sealed class ArticleSummaryDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("article_number")]
+    public string? ArticleNumber { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("priority")]
+    public string Priority { get; set; } = "Medium";
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; }
+
+    /// <summary>
+    /// The labels of ArticlesViewModel.ArticlePriorities; an unknown value is shown as sent.
+    /// </summary>
+    public string PriorityText => Priority switch
+    {
+        "High" => "Hoch",
+        "Medium" => "Mittel",
+        "Low" => "Niedrig",
+        _ => Priority
+    };
+
+    public string StatusText => IsActive ? "Aktiv" : "Inaktiv";
+}
+
+public sealed class ArticleDetailDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("article_number")]
+    public string? ArticleNumber { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("priority")]
+    public string Priority { get; set; } = "Medium";
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; }
+
+    [JsonPropertyName("variants")]
+    public List<ArticleVariantDto> Variants { get; set; } = new();
+}
+
+public sealed class ArticleEditRequest
+{
+    /// <summary>
+    /// Not serialized: the article id travels in the route, zero creates a new article.
+    /// </summary>
+    [JsonIgnore]
+    public long Id { get; set; }
+
+    [JsonPropertyName("article_number")]
+    public string? ArticleNumber { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = string.Empty;
+
+    [JsonPropertyName("priority")]
+    public string Priority { get; set; } = "Medium";
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; } = true;
+
+    /// <summary>
+    /// The first variant with its price, sent only when the article is created.
+    /// </summary>
+    [JsonPropertyName("initial_variant")]
+    public VariantEditRequest? InitialVariant { get; set; }
 }
 
 public sealed class ArticleVariantDto
@@ -185,6 +396,27 @@ public sealed class ArticlePriceDto
 }
 
 
+public sealed class PriceEditRequest
+{
+    [JsonPropertyName("unit_price")]
+    public decimal UnitPrice { get; set; }
+
+    [JsonPropertyName("valid_from")]
+    public string ValidFrom { get; set; } = string.Empty;
+}
+
+public sealed class InventoryCountRequest
+{
+    [JsonPropertyName("actual_quantity")]
+    public decimal ActualQuantity { get; set; }
+
+    [JsonPropertyName("count_date")]
+    public string CountDate { get; set; } = string.Empty;
+
+    [JsonPropertyName("note")]
+    public string? Note { get; set; }
+}
+
 /// <summary>
 /// The difference is taken from the server as sent and is not recomputed here from the expected and
 /// actual quantities.
@@ -207,6 +439,89 @@ public sealed class InventoryCountResultDto
     public ArticleVariantDto? Variant { get; set; }
 }
 
+
+public sealed class UserDto
+{
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("username")]
+    public string? Username { get; set; }
+
+    [JsonPropertyName("member_id")]
+    public long? MemberId { get; set; }
+
+    [JsonPropertyName("display_name")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("email")]
+    public string Email { get; set; } = string.Empty;
+
+    [JsonPropertyName("role")]
+    public string Role { get; set; } = string.Empty;
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; }
+
+    /// <summary>
+    /// True for the account the API token belongs to; that account cannot be deleted.
+    /// </summary>
+    [JsonPropertyName("is_current_api_user")]
+    public bool IsCurrentApiUser { get; set; }
+
+    /// <summary>
+    /// The role codes are German already; only "Verkaeufer" gets its umlaut for display.
+    /// </summary>
+    public string RoleDisplay => Role == "Verkaeufer" ? "Verkäufer" : Role;
+}
+
+public sealed class UserEditRequest
+{
+    /// <summary>
+    /// Not serialized: the user id travels in the route, zero creates a new user.
+    /// </summary>
+    [JsonIgnore]
+    public long Id { get; set; }
+
+    [JsonPropertyName("username")]
+    public string? Username { get; set; }
+
+    [JsonPropertyName("member_id")]
+    public long? MemberId { get; set; }
+
+    [JsonPropertyName("display_name")]
+    public string DisplayName { get; set; } = string.Empty;
+
+    [JsonPropertyName("email")]
+    public string Email { get; set; } = string.Empty;
+
+    [JsonPropertyName("role")]
+    public string Role { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Null keeps the current password of an existing user.
+    /// </summary>
+    [JsonPropertyName("password")]
+    public string? Password { get; set; }
+
+    [JsonPropertyName("is_active")]
+    public bool IsActive { get; set; } = true;
+}
+
+/// <summary>
+/// The server confirms the deletion of exactly this id; UsersViewModel checks both.
+/// </summary>
+public sealed class UserDeleteResultDto
+{
+    [JsonPropertyName("deleted")]
+    public bool Deleted { get; set; }
+
+    [JsonPropertyName("id")]
+    public long Id { get; set; }
+
+    [JsonPropertyName("registration_requests_deleted")]
+    public int RegistrationRequestsDeleted { get; set; }
+}
 
 public sealed class SaleDto
 {
@@ -301,6 +616,27 @@ public sealed class SaleDto
             ? parsed.ToString("dd.MM.yyyy")
             : value;
     }
+}
+
+public sealed class SaleCreateRequest
+{
+    [JsonPropertyName("member_id")]
+    public long? MemberId { get; set; }
+
+    [JsonPropertyName("variant_id")]
+    public long VariantId { get; set; }
+
+    [JsonPropertyName("quantity")]
+    public decimal Quantity { get; set; }
+
+    /// <summary>
+    /// "yyyy-MM-dd"; the price valid on this date is charged.
+    /// </summary>
+    [JsonPropertyName("sale_date")]
+    public string? SaleDate { get; set; }
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
 }
 
 public sealed class PaymentDto
@@ -414,6 +750,52 @@ public sealed class PaymentDto
     };
 }
 
+public sealed class PaymentCreateRequest
+{
+    /// <summary>
+    /// The sale the payment is allocated to; null leaves it a free payment.
+    /// </summary>
+    [JsonPropertyName("sale_id")]
+    public long? SaleId { get; set; }
+
+    [JsonPropertyName("member_id")]
+    public long? MemberId { get; set; }
+
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    [JsonPropertyName("payment_date")]
+    public string? PaymentDate { get; set; }
+
+    [JsonPropertyName("method")]
+    public string Method { get; set; } = string.Empty;
+
+    [JsonPropertyName("external_transaction_id")]
+    public string? ExternalTransactionId { get; set; }
+
+    [JsonPropertyName("reference_text")]
+    public string? ReferenceText { get; set; }
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
+}
+
+/// <summary>
+/// Outcome of a confirmation or reminder mail. Status "disabled" means mail is switched off, which
+/// the callers do not report as a failure.
+/// </summary>
+public sealed class MailDeliveryDto
+{
+    [JsonPropertyName("sent")]
+    public bool Sent { get; set; }
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
 public sealed class DashboardDto
 {
     [JsonPropertyName("open_sales_amount")]
@@ -433,4 +815,40 @@ public sealed class DashboardDto
 
     [JsonPropertyName("article_count")]
     public int ArticleCount { get; set; }
+}
+
+public sealed class CsvImportResultDto
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+
+    [JsonPropertyName("created")]
+    public int Created { get; set; }
+
+    [JsonPropertyName("updated")]
+    public int Updated { get; set; }
+
+    [JsonPropertyName("skipped")]
+    public int Skipped { get; set; }
+
+    [JsonPropertyName("errors")]
+    public int Errors { get; set; }
+
+    /// <summary>
+    /// One line per row that was skipped or failed.
+    /// </summary>
+    [JsonPropertyName("details")]
+    public List<string> Details { get; set; } = new();
+}
+
+public sealed class BackupRestoreResponseDto
+{
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+
+    [JsonPropertyName("restored_tables")]
+    public int RestoredTables { get; set; }
+
+    [JsonPropertyName("restored_rows")]
+    public int RestoredRows { get; set; }
 }

@@ -32,6 +32,30 @@ public sealed class PayPalSettingsDto
             : "Live";
 }
 
+/// <summary>
+/// Ein leeres ClientSecret (null) behält das auf dem Server gespeicherte Secret.
+/// </summary>
+public sealed class PayPalSettingsRequest
+{
+    [JsonPropertyName("client_id")]
+    public string ClientId { get; set; } = string.Empty;
+
+    [JsonPropertyName("client_secret")]
+    public string? ClientSecret { get; set; }
+
+    [JsonPropertyName("environment")]
+    public string Environment { get; set; } = "live";
+}
+
+public sealed class PayPalTestResultDto
+{
+    [JsonPropertyName("ok")]
+    public bool Ok { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
 /// <summary>Filter für PayPal-Transaktionen.</summary>
 public sealed class PayPalTransactionQuery
 {
@@ -139,4 +163,35 @@ public sealed class PayPalTransactionDto
         CanImport ? "Bereit" :
         !string.IsNullOrWhiteSpace(ImportHint) ? ImportHint! :
         Status;
+}
+
+/// <summary>Übernahme einer PayPal-Transaktion als Zahlung, optional einem Verkauf zugeordnet.</summary>
+public sealed class PayPalImportRequest
+{
+    [JsonPropertyName("transaction_id")]
+    public string TransactionId { get; set; } = string.Empty;
+
+    [JsonPropertyName("payment_date")]
+    public string PaymentDate { get; set; } = string.Empty;
+
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    [JsonPropertyName("currency")]
+    public string Currency { get; set; } = string.Empty;
+
+    [JsonPropertyName("payer_name")]
+    public string? PayerName { get; set; }
+
+    [JsonPropertyName("payer_email")]
+    public string? PayerEmail { get; set; }
+
+    [JsonPropertyName("reference_text")]
+    public string? ReferenceText { get; set; }
+
+    [JsonPropertyName("sale_id")]
+    public long? SaleId { get; set; }
+
+    [JsonPropertyName("member_id")]
+    public long? MemberId { get; set; }
 }

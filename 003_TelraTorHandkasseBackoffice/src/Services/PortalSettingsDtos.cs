@@ -46,9 +46,33 @@ public sealed class TransactionMailSettingsDto
     public MailTemplateDto PaymentReminder { get; set; } = new();
 }
 
+/// <summary>
+/// Eine Benachrichtigungsvorlage; Betreff und Text dürfen die gemeldeten Platzhalter enthalten.
+/// </summary>
+public sealed class MailTemplateDto
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; }
+
+    [JsonPropertyName("subject")]
+    public string Subject { get; set; } = string.Empty;
+
+    [JsonPropertyName("body")]
+    public string Body { get; set; } = string.Empty;
+}
+
 /// <summary>Anfrage für <c>POST /settings/mail-test</c>.</summary>
 public sealed class MailTestRequest
 {
     [JsonPropertyName("recipient")]
     public string Recipient { get; set; } = string.Empty;
+}
+
+public sealed class MailTestResultDto
+{
+    [JsonPropertyName("ok")]
+    public bool Ok { get; set; }
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
 }

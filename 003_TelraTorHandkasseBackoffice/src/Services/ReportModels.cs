@@ -81,6 +81,98 @@ public sealed class StatisticsDto
     public string OpenTotalText => $"{OpenTotal:N2} €";
 }
 
+/// <summary>
+/// One month of the year. BarPercent is not sent: StatisticsViewModel sets it against the
+/// strongest month.
+/// </summary>
+public sealed class StatisticsMonthDto
+{
+    [JsonPropertyName("month")]
+    public int Month { get; set; }
+
+    [JsonPropertyName("sale_count")]
+    public int SaleCount { get; set; }
+
+    [JsonPropertyName("revenue")]
+    public decimal Revenue { get; set; }
+
+    [JsonIgnore]
+    public double BarPercent { get; set; }
+
+    /// <summary>
+    /// The month's name in the current culture; a month outside 1 to 12 is shown as its number.
+    /// </summary>
+    public string MonthText => Month is >= 1 and <= 12
+        ? System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(Month)
+        : Month.ToString();
+
+    public string RevenueText => $"{Revenue:N2} €";
+}
+
+public sealed class StatisticsArticleDto
+{
+    [JsonPropertyName("article_name")]
+    public string ArticleName { get; set; } = string.Empty;
+
+    [JsonPropertyName("quantity")]
+    public decimal Quantity { get; set; }
+
+    [JsonPropertyName("revenue")]
+    public decimal Revenue { get; set; }
+
+    [JsonIgnore]
+    public double BarPercent { get; set; }
+
+    public string RevenueText => $"{Revenue:N2} €";
+}
+
+public sealed class StatisticsMemberDto
+{
+    [JsonPropertyName("member_name")]
+    public string MemberName { get; set; } = string.Empty;
+
+    [JsonPropertyName("sale_count")]
+    public int SaleCount { get; set; }
+
+    [JsonPropertyName("revenue")]
+    public decimal Revenue { get; set; }
+
+    [JsonIgnore]
+    public double BarPercent { get; set; }
+
+    public string RevenueText => $"{Revenue:N2} €";
+}
+
+/// <summary>
+/// Booked payments of one method, counted by payment date.
+/// </summary>
+public sealed class StatisticsPaymentMethodDto
+{
+    [JsonPropertyName("method")]
+    public string Method { get; set; } = string.Empty;
+
+    [JsonPropertyName("payment_count")]
+    public int PaymentCount { get; set; }
+
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    /// <summary>
+    /// The labels of PaymentDto.MethodText; unknown codes pass through.
+    /// </summary>
+    public string MethodText => Method switch
+    {
+        "Cash" => "Bar",
+        "BankTransfer" => "Überweisung",
+        "PayPal" => "PayPal",
+        "Card" => "Karte",
+        "Other" => "Sonstige",
+        _ => Method
+    };
+
+    public string AmountText => $"{Amount:N2} €";
+}
+
 public sealed class CashEntryDto
 {
     [JsonPropertyName("id")]
@@ -219,6 +311,52 @@ public sealed class CashEntryDto
     /// including an empty string, allows deletion.
     /// </summary>
     public bool CanDelete => Type != "Payment" && Type != "OpeningBalance";
+}
+
+/// <summary>
+/// A cash movement as CashManagementViewModel sends it; the expense fields stay null for other
+/// types.
+/// </summary>
+public sealed class CashEntryRequest
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = string.Empty;
+
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    [JsonPropertyName("transaction_date")]
+    public string TransactionDate { get; set; } = string.Empty;
+
+    [JsonPropertyName("description")]
+    public string Description { get; set; } = string.Empty;
+
+    [JsonPropertyName("expense_category")]
+    public string? ExpenseCategory { get; set; }
+
+    [JsonPropertyName("payment_method")]
+    public string? PaymentMethod { get; set; }
+
+    [JsonPropertyName("counterparty")]
+    public string? Counterparty { get; set; }
+
+    [JsonPropertyName("receipt_number")]
+    public string? ReceiptNumber { get; set; }
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
+}
+
+public sealed class OpeningBalanceRequest
+{
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    [JsonPropertyName("transaction_date")]
+    public string TransactionDate { get; set; } = string.Empty;
+
+    [JsonPropertyName("notes")]
+    public string? Notes { get; set; }
 }
 
 public sealed class CashBookReportDto
