@@ -3,6 +3,20 @@ using TelraTor.Handkasse.Domain.Enums;
 namespace TelraTor.Handkasse.Application.CashManagement;
 
 /// <summary>
+/// Input for a daily or period close; PostDifference books the difference to the expected closing
+/// balance as a cash entry.
+/// </summary>
+public sealed record CreateCashCloseCommand(
+    Guid DepartmentId,
+    CashCloseType CloseType,
+    DateTimeOffset PeriodStartUtc,
+    DateTimeOffset PeriodEndUtc,
+    decimal CountedClosingBalance,
+    bool PostDifference,
+    string? Notes,
+    string UserId);
+
+/// <summary>
 /// Result of one cash closing, with expected and counted closing balances for the period and their
 /// difference.
 /// </summary>

@@ -1,5 +1,3 @@
-using TelraTor.Handkasse.Domain.Payments;
-
 namespace TelraTor.Handkasse.Application.Payments;
 
 /// <summary>

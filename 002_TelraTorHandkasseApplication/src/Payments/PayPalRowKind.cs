@@ -9,5 +9,6 @@ public enum PayPalRowKind
     RefundOrReversal,
     Pending,
     Unsupported,
-    Duplicate
+    Duplicate,
+    NeedsReview
 }

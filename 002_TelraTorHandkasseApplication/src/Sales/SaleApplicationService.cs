@@ -111,7 +111,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
                 DepartmentId = request.DepartmentId,
                 MemberId = request.MemberId,
                 Method = request.PaidBy.Value,
-                Status = PaymentStatus.Bezahlt,
+                Status = PaymentStatus.Completed,
                 Amount = amountReceived,
                 PaidAtUtc = request.SoldAtUtc,
                 PayerName = Normalize(request.PayerName) ?? member.DisplayName,
@@ -132,7 +132,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
                 {
                     PaymentId = payment.Id,
                     SaleId = sale.Id,
-                    Type = PaymentAllocationType.Verkauf,
+                    Type = PaymentAllocationType.Sale,
                     Amount = paidForSale,
                     CreatedByUserId = request.RecordedByUserId,
                     UpdatedByUserId = request.RecordedByUserId
@@ -158,7 +158,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
                 {
                     PaymentId = payment.Id,
                     DonationId = donation.Id,
-                    Type = PaymentAllocationType.Spende,
+                    Type = PaymentAllocationType.Donation,
                     Amount = donationAmount,
                     CreatedByUserId = request.RecordedByUserId,
                     UpdatedByUserId = request.RecordedByUserId
@@ -168,7 +168,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
             }
 
             // Cash sale and donation parts become separate cash-book entries of different types.
-            if (request.PaidBy.Value == PaymentMethod.Bargeld)
+            if (request.PaidBy.Value == PaymentMethod.Cash)
             {
                 if (paidForSale > 0)
                 {
@@ -176,7 +176,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
                     {
                         DepartmentId = request.DepartmentId,
                         PaymentId = payment.Id,
-                        Type = CashTransactionType.Einnahme,
+                        Type = CashTransactionType.SaleIncome,
                         Amount = paidForSale,
                         BookedAtUtc = request.SoldAtUtc,
                         Description = "Barverkauf " + sale.SaleNumber,
@@ -193,7 +193,7 @@ public sealed class SaleApplicationService(IHandkasseStore store, IInventoryServ
                     {
                         DepartmentId = request.DepartmentId,
                         PaymentId = payment.Id,
-                        Type = CashTransactionType.Spende,
+                        Type = CashTransactionType.DonationIncome,
                         Amount = donationAmount,
                         BookedAtUtc = request.SoldAtUtc,
                         Description = "Spende aus Überzahlung zu " + sale.SaleNumber,
