@@ -1,0 +1,2 @@
+<?php
+echo 'TelraTor.Handkasse: Ersteinrichtung';
