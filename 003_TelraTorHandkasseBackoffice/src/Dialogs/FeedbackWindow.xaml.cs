@@ -101,7 +101,7 @@ public partial class FeedbackWindow : Window
         var request = CurrentRequest;
         // With technical info on, the user must confirm the exact values first; declining aborts
         // before any state changes.
-        if (request.SendTechnicalInfo)
+        if (request.IncludeTechnicalInformation)
         {
             var preview = string.Join(Environment.NewLine, request.PreviewLines);
             var details =
@@ -109,7 +109,9 @@ public partial class FeedbackWindow : Window
             var confirmation = new MessageDialogWindow("Diagnosedaten senden?",
                 "Die angezeigten Werte werden über den Endpoint einer älteren Anwendungsversion gesendet. Ihre eingegebene Beschreibung wird im Feld 'purpose' übertragen. Vor der Anfrage wurden Windows-Anmeldename, Computername und Maschinenname entfernt.",
                 DialogIcon.Warning, DialogButtons.YesNo, details) { Owner = this };
-            if (confirmation.ShowDialog() != true)
+            // The dialog closes without setting DialogResult, so its own Result tells the answer.
+            confirmation.ShowDialog();
+            if (confirmation.Result != DialogResultKind.Yes)
             {
                 return;
             }
