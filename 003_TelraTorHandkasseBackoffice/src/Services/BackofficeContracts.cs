@@ -413,7 +413,7 @@ public sealed class InventoryCountRequest
     [JsonPropertyName("count_date")]
     public string CountDate { get; set; } = string.Empty;
 
-    [JsonPropertyName("note")]
+    [JsonPropertyName("notes")]
     public string? Note { get; set; }
 }
 
@@ -468,6 +468,23 @@ public sealed class UserDto
     /// </summary>
     [JsonPropertyName("is_current_api_user")]
     public bool IsCurrentApiUser { get; set; }
+
+    /// <summary>
+    /// The last successful sign-in to the web frontend; null when none was recorded.
+    /// </summary>
+    [JsonPropertyName("last_login_utc")]
+    public string? LastLoginUtc { get; set; }
+
+    /// <summary>
+    /// Local time such as "05.03.2024 15:30"; "Noch nie" without a recorded sign-in, and an
+    /// unparseable value is shown unchanged.
+    /// </summary>
+    public string LastLoginText =>
+        string.IsNullOrWhiteSpace(LastLoginUtc)
+            ? "Noch nie"
+            : DateTimeOffset.TryParse(LastLoginUtc, out var parsed)
+                ? parsed.LocalDateTime.ToString("dd.MM.yyyy HH:mm")
+                : LastLoginUtc;
 
     /// <summary>
     /// The role codes are German already; only "Verkaeufer" gets its umlaut for display.
