@@ -19,7 +19,7 @@ public sealed class HandkasseApiClient : IHandkasseApiClient
     /// This is the lowest server version any call accepts. Individual calls may demand a higher
     /// version through their own checks against the version cached after validation.
     /// </summary>
-    private static readonly Version MinimumApiVersion = new(0, 6, 0);
+    internal static readonly Version MinimumApiVersion = new(0, 6, 0);
     private static readonly Version VerifiedUserDeletionApiVersion = new(0, 6, 6);
     private static readonly Version TransactionMailApiVersion = new(0, 6, 9);
 
@@ -754,7 +754,7 @@ public sealed class HandkasseApiClient : IHandkasseApiClient
         _validatedServerVersion = health.Version;
     }
 
-    private static bool TryParseApiVersion(string? value, out Version version)
+    internal static bool TryParseApiVersion(string? value, out Version version)
     {
         version = new Version(0, 0);
         if (string.IsNullOrWhiteSpace(value))
@@ -871,7 +871,7 @@ public sealed class HandkasseApiClient : IHandkasseApiClient
             ?? throw new HandkasseApiException("Die Web-API hat eine leere oder ungültige Antwort geliefert.");
     }
 
-    private static async Task<string> ReadErrorAsync(
+    internal static async Task<string> ReadErrorAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {

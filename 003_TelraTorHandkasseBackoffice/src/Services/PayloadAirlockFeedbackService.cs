@@ -108,7 +108,7 @@ internal sealed class PayloadAirlockFeedbackService
             if (!response.IsSuccessStatusCode)
             {
                 throw new FeedbackSendException(
-                    await WebApiConnectionService.ReadErrorAsync(response, cancellationToken),
+                    await HandkasseApiClient.ReadErrorAsync(response, cancellationToken),
                     response.StatusCode,
                     responseText: responseText);
             }

@@ -14,11 +14,6 @@ namespace TelraTor.Handkasse.Backoffice.Services;
 /// </summary>
 public sealed class WebApiConnectionService : IWebApiConnectionService
 {
-    /// <summary>
-    /// The same minimum as HandkasseApiClient and the dashboard use; keep them equal.
-    /// </summary>
-    private static readonly Version MinimumApiVersion = new(0, 6, 0);
-
     private readonly string _settingsPath;
     private string _baseUrl = string.Empty;
     private string _apiToken = string.Empty;
@@ -138,12 +133,12 @@ public sealed class WebApiConnectionService : IWebApiConnectionService
             };
         }
 
-        if (!TryParseApiVersion(result.Version, out var serverVersion) ||
-            serverVersion.CompareTo(MinimumApiVersion) < 0)
+        if (!HandkasseApiClient.TryParseApiVersion(result.Version, out var serverVersion) ||
+            serverVersion.CompareTo(HandkasseApiClient.MinimumApiVersion) < 0)
         {
             return result with
             {
-                Message = $"Die Web-API-Version {result.Version ?? "unbekannt"} ist zu alt. Benötigt wird mindestens {MinimumApiVersion}."
+                Message = $"Die Web-API-Version {result.Version ?? "unbekannt"} ist zu alt. Benötigt wird mindestens {HandkasseApiClient.MinimumApiVersion}."
             };
         }
 
@@ -169,7 +164,7 @@ public sealed class WebApiConnectionService : IWebApiConnectionService
                 return result with { IsAuthorized = true, Message = $"Web-API {result.Version} verbunden." };
             }
 
-            string error = await ReadErrorAsync(response, cancellationToken);
+            string error = await HandkasseApiClient.ReadErrorAsync(response, cancellationToken);
             return result with
             {
                 Message = response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
@@ -205,31 +200,6 @@ public sealed class WebApiConnectionService : IWebApiConnectionService
         return request;
     }
 
-    /// <summary>
-    /// The server's "message" or "error" text, else the HTTP status.
-    /// </summary>
-    internal static async Task<string> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-            if (ReadString(document.RootElement, "message") is { } message)
-            {
-                return message;
-            }
-
-            if (ReadString(document.RootElement, "error") is { } error)
-            {
-                return error;
-            }
-        }
-        catch (JsonException)
-        {
-        }
-
-        return $"Web-API-Fehler: HTTP {(int)response.StatusCode} ({response.ReasonPhrase}).";
-    }
-
     private static string? ReadString(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object &&
         element.TryGetProperty(name, out var value) &&
@@ -257,27 +227,6 @@ public sealed class WebApiConnectionService : IWebApiConnectionService
                int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number)
             ? number
             : null;
-    }
-
-    /// <summary>
-    /// "0.6.9-beta" is read as 0.6.9, as in HandkasseApiClient.
-    /// </summary>
-    private static bool TryParseApiVersion(string? value, out Version version)
-    {
-        version = new Version(0, 0);
-        if (string.IsNullOrWhiteSpace(value))
-        {
-            return false;
-        }
-
-        var baseVersion = value.Split('-', 2, StringSplitOptions.TrimEntries)[0];
-        if (!Version.TryParse(baseVersion, out var parsedVersion))
-        {
-            return false;
-        }
-
-        version = parsedVersion;
-        return true;
     }
 
     private void Load()
