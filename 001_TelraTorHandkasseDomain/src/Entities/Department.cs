@@ -7,7 +7,4 @@ namespace TelraTor.Handkasse.Domain.Entities;
 /// </summary>
 public sealed class Department : AuditableEntity
 {
-    public string Name { get; set; } = string.Empty;
-
-    public bool IsActive { get; set; } = true;
 }

@@ -9,11 +9,7 @@ public sealed class SaleItem : AuditableEntity
 {
     public Guid SaleId { get; set; }
 
-    public Sale? Sale { get; set; }
-
     public Guid ArticleVariantId { get; set; }
-
-    public ArticleVariant? ArticleVariant { get; set; }
 
     public string DescriptionSnapshot { get; set; } = string.Empty;
 

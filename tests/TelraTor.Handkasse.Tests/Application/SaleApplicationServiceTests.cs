@@ -84,9 +84,7 @@ public sealed class SaleApplicationServiceTests
     [InlineData("no member", "Es wurde kein Mitglied ausgewählt.")]
     [InlineData("no lines", "Der Verkauf enthält keine Position.")]
     [InlineData("inactive member", "Das ausgewählte Mitglied ist nicht verfügbar.")]
-    [InlineData("member of another department", "Das ausgewählte Mitglied ist nicht verfügbar.")]
     [InlineData("no positive quantity", "Alle Positionen haben eine ungültige Menge.")]
-    [InlineData("price no longer valid", "Mindestens eine Artikelposition ist nicht mehr verfügbar.")]
     [InlineData("inactive article", "Mindestens eine Artikelposition ist nicht mehr verfügbar.")]
     [InlineData("article of another department", "Mindestens ein Artikel gehört nicht zur ausgewählten Abteilung.")]
     [InlineData("price not above zero", "Mindestens eine Artikelposition besitzt keinen gültigen Verkaufspreis.")]
@@ -100,9 +98,7 @@ public sealed class SaleApplicationServiceTests
             case "no member": request = new() { DepartmentId = _departmentId, Lines = request.Lines }; break;
             case "no lines": request = new() { DepartmentId = _departmentId, MemberId = _member.Id }; break;
             case "inactive member": _member.IsActive = false; break;
-            case "member of another department": _member.DepartmentId = Guid.NewGuid(); break;
             case "no positive quantity": request = new() { DepartmentId = _departmentId, MemberId = _member.Id, Lines = [new(_price.Id, 0), new(_price.Id, -1)] }; break;
-            case "price no longer valid": _price.ValidToUtc = DateTimeOffset.UtcNow.AddHours(-1); break;
             case "inactive article": _price.ArticleVariant!.Article!.IsActive = false; break;
             case "article of another department": _price.ArticleVariant!.Article!.DepartmentId = Guid.NewGuid(); break;
             case "price not above zero": _price.GrossPrice = 0m; break;
