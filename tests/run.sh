@@ -2,7 +2,8 @@
 # Builds the whole solution and runs every test.
 # The Deployment tests need real servers: this script installs what is missing (Debian packages)
 # and starts, on 127.0.0.1 only, each in a temporary folder with its own port, an OpenSSH server
-# with a password login for a test user, PostgreSQL 15, MariaDB and php's built-in web server.
+# with a password login for a test user, PostgreSQL 15 and MariaDB with TLS on (a self-signed
+# certificate), and php's built-in web server.
 # The tests read addresses and credentials from the HANDKASSE_TEST_* variables; every server is
 # stopped by its process id when the script ends.
 set -euo pipefail
@@ -15,6 +16,7 @@ missing=()
 command -v mariadbd >/dev/null || missing+=(mariadb-server)
 command -v mariadb-dump >/dev/null || missing+=(mariadb-client)
 command -v php >/dev/null || missing+=(php-cli)
+command -v openssl >/dev/null || missing+=(openssl)
 if ((${#missing[@]})); then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
@@ -81,27 +83,35 @@ EOF
 /usr/sbin/sshd -D -e -f "$work/ssh/sshd_config" 2>"$work/ssh/log" &
 pids+=($!)
 
-# PostgreSQL 15, run as the postgres user.
+# A self-signed certificate, with which PostgreSQL and MariaDB offer TLS.
+mkdir -p "$work/tls"
+openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 \
+  -keyout "$work/tls/key.pem" -out "$work/tls/cert.pem" 2>"$work/tls/log"
+
+# PostgreSQL 15, run as the postgres user, with TLS.
 pg_port=$(free_port)
 pg_password=$(secret)
 mkdir -p "$work/pg"
 chown postgres "$work/pg"
+install -o postgres -m 600 "$work/tls/cert.pem" "$work/tls/key.pem" "$work/pg/"
 as_postgres "$pg_bin/initdb" -D "$work/pg/data" -U postgres --auth-local=trust --auth-host=scram-sha-256 >"$work/pg/initdb.log"
 as_postgres "$pg_bin/pg_ctl" start -w -D "$work/pg/data" -l "$work/pg/log" \
-  -o "-c listen_addresses=127.0.0.1 -p $pg_port -k $work/pg"
+  -o "-c listen_addresses=127.0.0.1 -p $pg_port -k $work/pg -c ssl=on -c ssl_cert_file=$work/pg/cert.pem -c ssl_key_file=$work/pg/key.pem"
 pids+=($(head -n 1 "$work/pg/data/postmaster.pid"))
 as_postgres "$pg_bin/psql" -q -h "$work/pg" -p "$pg_port" -d postgres -v ON_ERROR_STOP=1 \
   -c "CREATE ROLE telrator_handkasse LOGIN PASSWORD '$pg_password';" \
   -c "CREATE DATABASE telrator_handkasse OWNER telrator_handkasse;"
 
-# MariaDB, run as the mysql user.
+# MariaDB, run as the mysql user, with TLS.
 my_port=$(free_port)
 my_password=$(secret)
 mkdir -p "$work/mariadb"
 chown mysql "$work/mariadb"
+install -o mysql -m 600 "$work/tls/cert.pem" "$work/tls/key.pem" "$work/mariadb/"
 mariadb-install-db --no-defaults --user=mysql --datadir="$work/mariadb/data" --skip-test-db >"$work/mariadb/install.log"
 mariadbd --no-defaults --user=mysql --datadir="$work/mariadb/data" --socket="$work/mariadb/socket" \
-  --pid-file="$work/mariadb/pid" --bind-address=127.0.0.1 --port="$my_port" 2>"$work/mariadb/log" &
+  --pid-file="$work/mariadb/pid" --bind-address=127.0.0.1 --port="$my_port" \
+  --ssl-cert="$work/mariadb/cert.pem" --ssl-key="$work/mariadb/key.pem" 2>"$work/mariadb/log" &
 pids+=($!)
 wait_port "$my_port"
 mariadb --no-defaults --socket="$work/mariadb/socket" -u root -e "

@@ -147,31 +147,6 @@ public sealed class CashBookExportService : ICashBookExportService
         journal.Range(1, 1, Math.Max(row - 1, 1), Headers.Length).SetAutoFilter();
         journal.Columns().AdjustToContents(8.0, 60.0);
 
-        var summary = workbook.Worksheets.Add("Zusammenfassung");
-        (string Label, XLCellValue Value)[] values =
-        [
-            ("Abteilung", report.DepartmentName),
-            ("Zeitraum", report.PeriodLabel),
-            ("Von – bis", report.DateRangeText),
-            ("Anfangsbestand", report.OpeningBalance),
-            ("Startbuchung", report.OpeningAdjustment),
-            ("Einnahmen", report.IncomeTotal),
-            ("Ausgaben", report.ExpenseTotal),
-            ("Endbestand", report.ClosingBalance),
-            ("PayPal-Zahlungen", report.PayPalCount),
-            ("PayPal-Summe", report.PayPalTotal)
-        ];
-        for (int index = 0; index < values.Length; index++)
-        {
-            summary.Cell(index + 1, 1).Value = values[index].Label;
-            summary.Cell(index + 1, 2).Value = values[index].Value;
-        }
-
-        summary.Range(4, 2, 8, 2).Style.NumberFormat.Format = MoneyFormat;
-        summary.Cell(10, 2).Style.NumberFormat.Format = MoneyFormat;
-        summary.Column(1).Style.Font.Bold = true;
-        summary.Columns().AdjustToContents();
-
         workbook.SaveAs(fileName);
     }
 

@@ -58,7 +58,7 @@ public sealed class DeploymentWizardViewModel : ObservableObject
         new("2", "SSH-Hostschlüssel", "Hostschlüssel ermitteln, den SHA256-Fingerabdruck gegen eine vertrauenswürdige Quelle prüfen und erst dann übernehmen."),
         new("3", "Verbindung", "Die Verbindung mit dem übernommenen Hostschlüssel testen."),
         new("4", "Webpaket und Ziel", "Lokales Webverzeichnis, Zielverzeichnis auf dem Server und öffentliche URL kontrollieren."),
-        new("5", "Veröffentlichen", "Webanwendung übertragen; danach wird die veröffentlichte Version geprüft und das Web-Setup geöffnet.")
+        new("5", "Veröffentlichen", "Webanwendung übertragen; danach wird die veröffentlichte Version geprüft, die Setup-Adresse angezeigt und als Web-API-Adresse übernommen.")
     ];
 
     public IReadOnlyList<DeploymentTargetModeOption> TargetModeOptions { get; } =

@@ -43,8 +43,7 @@ internal static class LocalServers
             AdminPassword = Get(prefix + "PASSWORD"),
             DatabaseName = DatabaseName,
             ApplicationUserName = DatabaseName,
-            ApplicationPassword = Get(prefix + "PASSWORD"),
-            RequireSsl = false
+            ApplicationPassword = Get(prefix + "PASSWORD")
         };
     }
 
