@@ -131,5 +131,9 @@ export HANDKASSE_TEST_SSH_FINGERPRINT=$(ssh-keygen -lf "$work/ssh/host_key.pub" 
 export HANDKASSE_TEST_WEB_ROOT=$work/www HANDKASSE_TEST_WEB_URL=http://127.0.0.1:$web_port/
 export HANDKASSE_TEST_PG_PORT=$pg_port HANDKASSE_TEST_PG_PASSWORD=$pg_password
 export HANDKASSE_TEST_MYSQL_PORT=$my_port HANDKASSE_TEST_MYSQL_PASSWORD=$my_password
+# The tests' own temporary files go to a folder of their own, so /tmp holds only what the
+# services write there over SSH.
+mkdir -p "$work/tmp"
+export TMPDIR=$work/tmp
 
 dotnet test TelraTor.Handkasse.sln --no-build

@@ -226,8 +226,7 @@ else
   install -m 0644 {Q(temporary)} /etc/nginx/conf.d/{app.NginxSiteName}.conf
 fi
 rm -f {Q(temporary)}
-nginx -t
-systemctl reload nginx
+nginx -t && systemctl reload nginx
 """;
         SshConnectionSupport.RunPrivilegedChecked(client, command, "NGINX-Konfiguration konnte nicht aktiviert werden");
     }

@@ -214,8 +214,8 @@ public sealed class SshBackupRestoreService : IBackupRestoreService
             SshConnectionSupport.RunChecked(ssh, "command -v mysqldump >/dev/null", "mysqldump wurde auf dem Server nicht gefunden");
             // --single-transaction takes a consistent snapshot of transactional tables without
             // locking them. --no-tablespaces avoids the PROCESS privilege that an application user
-            // may lack.
-            var command = BuildMySqlEnvironment(profile.Database)
+            // may lack. umask 077 keeps the dump in the shared /tmp readable by its owner only.
+            var command = "umask 077; " + BuildMySqlEnvironment(profile.Database)
                 + " mysqldump"
                 + $" --single-transaction --triggers --no-tablespaces --default-character-set=utf8mb4 --ssl-mode={GetMySqlSslMode(profile.Database)}"
                 + $" --host={Q(profile.Database.Host)} --port={profile.Database.Port}"
@@ -226,8 +226,9 @@ public sealed class SshBackupRestoreService : IBackupRestoreService
         {
             SshConnectionSupport.RunChecked(ssh, "command -v pg_dump >/dev/null", "pg_dump wurde auf dem Server nicht gefunden");
             // The custom format is what pg_restore reads back later. --no-owner and --no-acl keep
-            // the dump free of role names that may not exist on the target.
-            var command = BuildPostgresEnvironment(profile.Database)
+            // the dump free of role names that may not exist on the target. umask 077 keeps the
+            // dump in the shared /tmp readable by its owner only.
+            var command = "umask 077; " + BuildPostgresEnvironment(profile.Database)
                 + " pg_dump"
                 + $" --format=custom --no-owner --no-acl"
                 + $" --host={Q(profile.Database.Host)} --port={profile.Database.Port}"
@@ -371,6 +372,14 @@ public sealed class SshBackupRestoreService : IBackupRestoreService
     private static void UploadRemoteFile(DeploymentProfile profile, string localPath, string remotePath, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
+
+        // The file is first created empty under umask 077, so the dump uploaded into it is
+        // readable by its owner only; the upload keeps the mode of an existing file.
+        using (var ssh = CreateSshClient(profile))
+        {
+            ssh.Connect();
+            SshConnectionSupport.RunChecked(ssh, "umask 077; : > " + Q(remotePath), "Temporäre Datei konnte auf dem Server nicht angelegt werden");
+        }
 
         using var sftp = new SftpClient(SshConnectionSupport.CreateConnectionInfo(profile.Server));
         SshConnectionSupport.ConfigureHostKeyValidation(sftp, profile.Server);

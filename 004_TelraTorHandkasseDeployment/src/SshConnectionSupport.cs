@@ -116,8 +116,9 @@ internal static class SshConnectionSupport
         var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(content));
         // umask 077 means a newly created file is never readable by others before chmod applies
         // the final mode. Base64 keeps quotes and newlines in the content out of shell parsing.
+        // chmod runs only after a complete write, so a failed write fails the command.
         var command =
-            $"umask 077; printf %s {ShellQuote(encoded)} | base64 -d > {ShellQuote(targetPath)}; " +
+            $"umask 077; printf %s {ShellQuote(encoded)} | base64 -d > {ShellQuote(targetPath)} && " +
             $"chmod {mode} {ShellQuote(targetPath)}";
         RunPrivilegedChecked(client, command, $"Datei '{targetPath}' konnte nicht geschrieben werden");
     }

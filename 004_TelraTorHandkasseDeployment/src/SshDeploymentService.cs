@@ -367,7 +367,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 
 				client.Disconnect();
 			}
-			catch (Exception exception)
+			catch (Exception exception) when (exception is not OperationCanceledException)
 			{
 				throw new InvalidOperationException(
 					$"Der direkte SFTP-Upload nach '{destination}' ist fehlgeschlagen. " +
@@ -590,7 +590,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 
 			return actualVersion;
 		}
-		catch (Exception exception) when (exception is not OperationCanceledException)
+		catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
 		{
 			throw new InvalidOperationException(
 				$"Die veröffentlichte PHP-Webanwendung konnte nach dem Upload nicht als Version {ExpectedWebVersion} verifiziert werden ({healthUri}): {exception.Message}",
@@ -861,7 +861,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 				? new TargetMappingProbe(true, "Prüfdatei erreichbar")
 				: new TargetMappingProbe(false, "öffentliche URL liefert nicht den Inhalt der SFTP-Prüfdatei");
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
 			throw;
 		}
@@ -1045,8 +1045,10 @@ public sealed partial class SshDeploymentService : IDeploymentService
 		SshClient client,
 		ServerConnectionSettings settings)
 	{
+		// Ohne Pin wird jeder Hostschlüssel abgelehnt (TOFU ist im Deployment verboten).
 		if (string.IsNullOrWhiteSpace(settings.ExpectedHostKeySha256))
 		{
+			client.HostKeyReceived += (_, eventArgs) => eventArgs.CanTrust = false;
 			return;
 		}
 
@@ -1060,8 +1062,10 @@ public sealed partial class SshDeploymentService : IDeploymentService
 		SftpClient client,
 		ServerConnectionSettings settings)
 	{
+		// Ohne Pin wird jeder Hostschlüssel abgelehnt (TOFU ist im Deployment verboten).
 		if (string.IsNullOrWhiteSpace(settings.ExpectedHostKeySha256))
 		{
+			client.HostKeyReceived += (_, eventArgs) => eventArgs.CanTrust = false;
 			return;
 		}
 

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
+using System.Runtime.Versioning;
 using TelraTor.Handkasse.Deployment;
 using TelraTor.Handkasse.Deployment.Models;
 using Xunit;
@@ -12,10 +14,19 @@ public sealed class SshBackupRestoreServiceTests
     [Theory]
     [InlineData(DatabaseProviderType.PostgreSql)]
     [InlineData(DatabaseProviderType.MySql)]
+    [UnsupportedOSPlatform("windows")]
     public async Task Backup_then_restore_brings_the_data_back(DatabaseProviderType provider)
     {
         var profile = LocalServers.Profile(provider);
         await LocalServers.Sql(profile.Database, "DROP TABLE IF EXISTS kasse_test; CREATE TABLE kasse_test (name VARCHAR(20)); INSERT INTO kasse_test VALUES ('gesichert');");
+        // The dumps the server keeps in its /tmp (tests/run.sh moves the tests' own temporary
+        // files elsewhere) must not be readable by other accounts.
+        var dumpModes = new ConcurrentBag<UnixFileMode>();
+        using var watcher = new FileSystemWatcher("/tmp", "telrator-handkasse-*.dump") { EnableRaisingEvents = true };
+        watcher.Created += (_, e) =>
+        {
+            try { dumpModes.Add(File.GetUnixFileMode(e.FullPath)); } catch (IOException) { }
+        };
 
         var backup = await _service.CreateBackupAsync(profile, Directory.CreateTempSubdirectory().FullName);
         await LocalServers.Sql(profile.Database, "UPDATE kasse_test SET name = 'geändert';");
@@ -24,6 +35,8 @@ public sealed class SshBackupRestoreServiceTests
         Assert.True(backup.Succeeded, string.Join(Environment.NewLine, backup.Messages));
         Assert.True(restore.Succeeded, string.Join(Environment.NewLine, restore.Messages));
         Assert.Equal("gesichert", await LocalServers.Sql(profile.Database, "SELECT name FROM kasse_test;"));
+        Assert.NotEmpty(dumpModes);
+        Assert.All(dumpModes, mode => Assert.Equal(UnixFileMode.None, mode & (UnixFileMode.GroupRead | UnixFileMode.OtherRead)));
     }
 
     [Fact]

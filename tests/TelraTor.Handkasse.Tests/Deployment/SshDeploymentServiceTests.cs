@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -23,14 +25,17 @@ public sealed class SshDeploymentServiceTests
     }
 
     [Fact]
-    public async Task A_host_key_that_does_not_match_the_pin_is_refused()
+    public async Task A_host_key_that_does_not_match_the_pin_or_without_a_pin_is_refused()
     {
         var wrongPin = "SHA256:" + Convert.ToBase64String(new byte[32]).TrimEnd('=');
 
         var result = await _service.TestServerAsync(LocalServers.Server(wrongPin), DeploymentTargetMode.ManagedLinuxServer);
+        var withoutPin = await _service.TestServerAsync(LocalServers.Server(null), DeploymentTargetMode.SftpWebHosting);
 
         Assert.False(result.Succeeded);
         Assert.StartsWith("Die SSH-Verbindung ist fehlgeschlagen", result.Message);
+        Assert.False(withoutPin.Succeeded);
+        Assert.StartsWith("Die SSH-Verbindung ist fehlgeschlagen", withoutPin.Message);
     }
 
     [Fact]
@@ -69,6 +74,21 @@ public sealed class SshDeploymentServiceTests
 
         Assert.False(result.Succeeded);
         Assert.Contains("setup/index.php fehlt", Assert.Single(result.Messages));
+    }
+
+    [Fact]
+    public async Task Deploy_takes_a_public_url_that_does_not_answer_in_time_as_not_linked()
+    {
+        // A listener that never answers: the probe's request runs into its timeout.
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var profile = LocalServers.Profile(DatabaseProviderType.PostgreSql);
+        profile.Application.PublicUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+
+        var result = await _service.DeployAsync(profile);
+
+        Assert.False(result.Succeeded);
+        Assert.Contains("ist nicht mit der öffentlichen URL", Assert.Single(result.Messages));
     }
 
     [Fact]
