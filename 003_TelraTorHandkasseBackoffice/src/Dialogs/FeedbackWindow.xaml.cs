@@ -17,6 +17,9 @@ public partial class FeedbackWindow : Window
         // change handlers skip events fired during InitializeComponent.
         UpdateValidation();
         Loaded += (_, _) => SubjectTextBox.Focus();
+        // While a request runs, no way of closing (cancel button, Escape, system close) closes the
+        // window, so its result still has a window to show in.
+        Closing += (_, e) => e.Cancel |= _isSending;
     }
 
     private FeedbackRequest CurrentRequest
@@ -124,8 +127,7 @@ public partial class FeedbackWindow : Window
         SendStatusText.Text = "Rückmeldung wird über Airlock gesendet …";
 
         var result = await new PayloadAirlockFeedbackService().SendAsync(request);
-        // If SendAsync throws, the flag stays set and the window can no longer be closed by its
-        // buttons.
+        // If SendAsync throws, the flag stays set and the window can no longer be closed.
         _isSending = false;
         UpdateValidation();
 
@@ -163,7 +165,7 @@ public partial class FeedbackWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Escape is blocked while sending, but the IsCancel button is not tied to this flag.
+        // Escape is blocked while sending; the Closing handler blocks the IsCancel button too.
         if (e.Key == Key.Escape && !_isSending)
         {
             Close();

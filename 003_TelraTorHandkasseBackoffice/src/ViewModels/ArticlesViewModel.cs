@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Windows.Data;
 using System.Windows.Input;
 using TelraTor.Handkasse.Backoffice.Dialogs;
@@ -944,9 +945,11 @@ public sealed class ArticlesViewModel : ObservableObject, IAsyncActivatable
 
     /// <summary>
     /// Tries the UI culture first, then invariant culture, so both "1,50" and "1.50" parse under a
-    /// German locale. Under a culture that groups with ".", "1.500" becomes 1500, not 1.5.
+    /// German locale. The UI culture's reading counts only when each group separator is followed
+    /// by three digits: under a culture that groups with ".", "1.500" becomes 1500, not 1.5.
     /// </summary>
     private static bool TryParseDecimal(string? value, out decimal result) =>
         decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result)
+            && !Regex.IsMatch(value!, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))")
         || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
 }

@@ -188,13 +188,21 @@ public sealed class CashBookReportViewModel : ObservableObject, IAsyncActivatabl
 
     /// <summary>
     /// Errors reach ShowException; Entries and Report are only replaced after the fetch succeeds,
-    /// so a failure leaves the cleared state.
+    /// so a failure leaves the cleared state. A result for a year or period that is no longer
+    /// selected is dropped, and the selected one is loaded instead.
     /// </summary>
     private async Task LoadAsync()
     {
         StatusText = "Kassenbuch wird geladen …";
+        var year = SelectedYear;
+        var period = SelectedPeriod;
         // SelectedPeriod.Value 0 means the whole year and 1 to 4 mean quarters.
-        var report = await _apiClient.GetCashBookReportAsync(SelectedYear, SelectedPeriod.Value);
+        var report = await _apiClient.GetCashBookReportAsync(year, period.Value);
+        if (year != SelectedYear || period != SelectedPeriod)
+        {
+            await LoadAsync();
+            return;
+        }
 
         Entries.Clear();
         foreach (var line in report.JournalItems)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -521,13 +522,14 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
             exception.Message);
 
     /// <summary>
-    /// Current culture is tried first, so under a comma-decimal culture "12,50" gives 12.50. The
-    /// invariant culture is only a fallback: "12.50" fails there, then parses invariantly as 12.50.
-    /// A culture that still accepts the text wins, so with German settings "1.250" is read as 1250,
-    /// not 1.25.
+    /// Current culture is tried first, so under a comma-decimal culture "12,50" gives 12.50. Its
+    /// reading counts only when each group separator is followed by three digits, so with German
+    /// settings "1.250" is read as 1250, not 1.25, while "12.50" fails there and parses
+    /// invariantly as 12.50.
     /// </summary>
     private static bool TryAmount(string value, out decimal amount) =>
         decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
+            && !Regex.IsMatch(value, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))")
         || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
 
     /// <summary>

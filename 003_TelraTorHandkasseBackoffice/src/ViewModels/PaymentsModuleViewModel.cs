@@ -48,7 +48,7 @@ public sealed class PaymentsModuleViewModel : ObservableObject, IAsyncActivatabl
     /// Lists years from the current year back to 2000; for example, in 2025 that gives 26 entries,
     /// 2025 first.
     /// </summary>
-    public IReadOnlyList<int> Years { get; } = Enumerable.Range(2000, DateTime.Today.Year - 1998).Reverse().ToArray();
+    public IReadOnlyList<int> Years { get; } = Enumerable.Range(2000, DateTime.Today.Year - 1999).Reverse().ToArray();
 
     public string SearchText
     {

@@ -18,9 +18,9 @@ public sealed class SalesModuleViewModel : ObservableObject, IAsyncActivatable
 
     /// <summary>
     /// One entry per year from 2000 up to the current year, newest first; for 2025 the count is
-    /// 2025 - 1998 = 27 years.
+    /// 2025 - 1999 = 26 years.
     /// </summary>
-    public IReadOnlyList<int> Years { get; } = Enumerable.Range(2000, DateTime.Today.Year - 1998).Reverse().ToArray();
+    public IReadOnlyList<int> Years { get; } = Enumerable.Range(2000, DateTime.Today.Year - 1999).Reverse().ToArray();
 
     public SalesModuleViewModel(SalesPaymentsViewModel core)
     {

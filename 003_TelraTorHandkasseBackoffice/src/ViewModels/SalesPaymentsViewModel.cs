@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Input;
 using TelraTor.Handkasse.Backoffice.Dialogs;
 using TelraTor.Handkasse.Backoffice.Infrastructure;
@@ -1045,7 +1046,8 @@ public sealed class SalesPaymentsViewModel : ObservableObject, IAsyncActivatable
 
     /// <summary>
     /// Tries the current culture first, so "1,5" under a German culture is 1.5; if that fails, the
-    /// invariant culture accepts "1.5". Thousands separators are allowed by NumberStyles.Number.
+    /// invariant culture accepts "1.5". Thousands separators are allowed by NumberStyles.Number,
+    /// but the current culture's reading counts only when each is followed by three digits.
     /// </summary>
     private static bool TryParseDecimal(string? value, out decimal result)
     {
@@ -1053,7 +1055,8 @@ public sealed class SalesPaymentsViewModel : ObservableObject, IAsyncActivatable
                 value,
                 NumberStyles.Number,
                 CultureInfo.CurrentCulture,
-                out result) ||
+                out result) &&
+            !Regex.IsMatch(value!, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))") ||
             decimal.TryParse(
                 value,
                 NumberStyles.Number,

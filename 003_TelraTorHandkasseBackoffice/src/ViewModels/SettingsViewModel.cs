@@ -218,6 +218,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         catch (Exception exception)
         {
             PortalStatusText = exception.Message;
+            _paypalLoaded = false;
         }
     }
 
@@ -290,8 +291,8 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
 
 
     /// <summary>
-    /// Acting users are reloaded on every activation, while portal and payment settings load only
-    /// once until the connection changes.
+    /// Acting users are reloaded on every activation, while portal and payment settings load again
+    /// only after a failed load or a change of the connection.
     /// </summary>
     public async Task ActivateAsync()
     {
@@ -304,9 +305,10 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         }
         await LoadActingUsersAsync();
         if (_paypalLoaded) return;
+        // Set before loading; a loader that fails clears it, so the next activation tries again.
+        _paypalLoaded = true;
         await LoadPortalSettingsAsync();
         await LoadPayPalSettingsAsync();
-        _paypalLoaded = true;
     }
 
     public void ReloadFromConnectionService()
@@ -345,10 +347,10 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         else
         {
             // Settings are only fetched when the check reports the token as authorized.
+            _paypalLoaded = true;
             await LoadPortalSettingsAsync();
             await LoadActingUsersAsync();
             await LoadPayPalSettingsAsync();
-            _paypalLoaded = true;
         }
     }
 
@@ -407,6 +409,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         catch (Exception exception)
         {
             PayPalStatusText = exception.Message;
+            _paypalLoaded = false;
         }
     }
 
