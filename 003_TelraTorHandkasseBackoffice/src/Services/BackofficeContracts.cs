@@ -738,17 +738,19 @@ public sealed class PaymentDto
             ? parsed
             : DateTime.MinValue;
 
+    public string MethodText => GetMethodText(Method);
+
     /// <summary>
     /// Unknown method codes pass through as the raw code, so a new server value still displays.
     /// </summary>
-    public string MethodText => Method switch
+    internal static string GetMethodText(string method) => method switch
     {
         "Cash" => "Bar",
         "BankTransfer" => "Überweisung",
         "PayPal" => "PayPal",
         "Card" => "Karte",
         "Other" => "Sonstige",
-        _ => Method
+        _ => method
     };
 
     /// <summary>

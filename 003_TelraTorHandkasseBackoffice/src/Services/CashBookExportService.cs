@@ -59,7 +59,7 @@ public sealed class CashBookExportService : ICashBookExportService
             $"PayPal im Zeitraum: {report.PayPalCount} Zahlungen · {report.PayPalTotalText} (nicht Teil des Barbestands)",
             boldFont, XBrushes.Black, Margin, y, XStringFormats.TopLeft);
         y += 20;
-        y = DrawRow(gfx, Headers, boldFont, y, header: true);
+        y = DrawHeader(gfx, boldFont, y);
 
         var lines = report.JournalItems;
         if (lines.Count == 0)
@@ -76,14 +76,13 @@ public sealed class CashBookExportService : ICashBookExportService
             ];
             // The row height is known only after wrapping; a row that no longer fits starts a new
             // page with the table header repeated.
-            var wrapped = cells.Select((text, index) => Wrap(gfx, text, font, ColumnWidths[index] - (2 * CellPadding))).ToArray();
-            double rowHeight = (wrapped.Max(cell => cell.Count) * LineHeight) + (2 * CellPadding);
+            var (wrapped, rowHeight) = WrapRow(gfx, cells, font);
             if (y + rowHeight > bottom)
             {
                 gfx.Dispose();
                 page = AddPage(document);
                 gfx = XGraphics.FromPdfPage(page);
-                y = DrawRow(gfx, Headers, boldFont, Margin, header: true);
+                y = DrawHeader(gfx, boldFont, Margin);
             }
 
             y = DrawWrappedRow(gfx, wrapped, font, y, rowHeight);
@@ -158,16 +157,20 @@ public sealed class CashBookExportService : ICashBookExportService
         return page;
     }
 
-    private static double DrawRow(XGraphics gfx, string[] cells, XFont font, double y, bool header)
+    private static double DrawHeader(XGraphics gfx, XFont font, double y)
+    {
+        var (wrapped, rowHeight) = WrapRow(gfx, Headers, font);
+        gfx.DrawRectangle(XBrushes.Gainsboro, Margin, y, ColumnWidths.Sum(), rowHeight);
+        return DrawWrappedRow(gfx, wrapped, font, y, rowHeight);
+    }
+
+    /// <summary>
+    /// Wraps each cell to its column; the row is as high as its longest cell.
+    /// </summary>
+    private static (IReadOnlyList<string>[] Cells, double Height) WrapRow(XGraphics gfx, string[] cells, XFont font)
     {
         var wrapped = cells.Select((text, index) => Wrap(gfx, text, font, ColumnWidths[index] - (2 * CellPadding))).ToArray();
-        double rowHeight = (wrapped.Max(cell => cell.Count) * LineHeight) + (2 * CellPadding);
-        if (header)
-        {
-            gfx.DrawRectangle(XBrushes.Gainsboro, Margin, y, ColumnWidths.Sum(), rowHeight);
-        }
-
-        return DrawWrappedRow(gfx, wrapped, font, y, rowHeight);
+        return (wrapped, (wrapped.Max(cell => cell.Count) * LineHeight) + (2 * CellPadding));
     }
 
     private static double DrawWrappedRow(XGraphics gfx, IReadOnlyList<string>[] cells, XFont font, double y, double rowHeight)

@@ -826,20 +826,7 @@ public sealed class HandkasseApiClient : IHandkasseApiClient
         {
             Content = content
         };
-        // The token is sent both as a Bearer header and as X-API-Token, so servers that read
-        // either header receive it.
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        request.Headers.TryAddWithoutValidation("X-API-Token", token);
-        // The acting user id is sent only when one is selected. It is formatted with the invariant
-        // culture so the header always carries plain digits.
-        if (_connectionService.ActingUserId is { } actingUserId)
-        {
-            request.Headers.TryAddWithoutValidation(
-                "X-Acting-User-Id",
-                actingUserId.ToString(CultureInfo.InvariantCulture));
-        }
-
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        AddApiHeaders(request, token, _connectionService.ActingUserId);
 
         // ResponseContentRead buffers the whole body before this call returns, so the response
         // remains readable after the client and request are disposed at the end of this method.
@@ -858,6 +845,27 @@ public sealed class HandkasseApiClient : IHandkasseApiClient
         var error = await ReadErrorAsync(response, cancellationToken);
         response.Dispose();
         throw new HandkasseApiException(error, statusCode);
+    }
+
+    /// <summary>
+    /// The headers of every API request; WebApiConnectionService sends its requests with them too.
+    /// </summary>
+    internal static void AddApiHeaders(HttpRequestMessage request, string token, long? actingUser)
+    {
+        // The token is sent both as a Bearer header and as X-API-Token, so servers that read
+        // either header receive it.
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        request.Headers.TryAddWithoutValidation("X-API-Token", token);
+        // The acting user id is sent only when one is selected. It is formatted with the invariant
+        // culture so the header always carries plain digits.
+        if (actingUser is { } actingUserId)
+        {
+            request.Headers.TryAddWithoutValidation(
+                "X-Acting-User-Id",
+                actingUserId.ToString(CultureInfo.InvariantCulture));
+        }
+
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
     }
 
     private async Task<T> DeserializeAsync<T>(

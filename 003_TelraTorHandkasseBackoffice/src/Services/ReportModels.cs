@@ -160,15 +160,7 @@ public sealed class StatisticsPaymentMethodDto
     /// <summary>
     /// The labels of PaymentDto.MethodText; unknown codes pass through.
     /// </summary>
-    public string MethodText => Method switch
-    {
-        "Cash" => "Bar",
-        "BankTransfer" => "Überweisung",
-        "PayPal" => "PayPal",
-        "Card" => "Karte",
-        "Other" => "Sonstige",
-        _ => Method
-    };
+    public string MethodText => PaymentDto.GetMethodText(Method);
 
     public string AmountText => $"{Amount:N2} €";
 }

@@ -187,16 +187,7 @@ public sealed class WebApiConnectionService : IWebApiConnectionService
         var request = new HttpRequestMessage(
             method,
             BaseUrl + "/api/index.php?r=" + Uri.EscapeDataString(route));
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiToken);
-        request.Headers.TryAddWithoutValidation("X-API-Token", _apiToken);
-        if (_actingUserId is { } actingUserId)
-        {
-            request.Headers.TryAddWithoutValidation(
-                "X-Acting-User-Id",
-                actingUserId.ToString(CultureInfo.InvariantCulture));
-        }
-
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        HandkasseApiClient.AddApiHeaders(request, _apiToken, _actingUserId);
         return request;
     }
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Windows.Data;
 using System.Windows.Input;
 using TelraTor.Handkasse.Backoffice.Dialogs;
@@ -950,6 +949,6 @@ public sealed class ArticlesViewModel : ObservableObject, IAsyncActivatable
     /// </summary>
     private static bool TryParseDecimal(string? value, out decimal result) =>
         decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out result)
-            && !Regex.IsMatch(value!, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))")
+            && DecimalInput.HasOnlyThreeDigitGroups(value!)
         || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -529,7 +528,7 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
     /// </summary>
     private static bool TryAmount(string value, out decimal amount) =>
         decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            && !Regex.IsMatch(value, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))")
+            && DecimalInput.HasOnlyThreeDigitGroups(value)
         || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows.Input;
 using TelraTor.Handkasse.Backoffice.Dialogs;
 using TelraTor.Handkasse.Backoffice.Infrastructure;
@@ -1056,7 +1055,7 @@ public sealed class SalesPaymentsViewModel : ObservableObject, IAsyncActivatable
                 NumberStyles.Number,
                 CultureInfo.CurrentCulture,
                 out result) &&
-            !Regex.IsMatch(value!, Regex.Escape(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator) + @"(?!\d{3}(\D|$))") ||
+            DecimalInput.HasOnlyThreeDigitGroups(value!) ||
             decimal.TryParse(
                 value,
                 NumberStyles.Number,
