@@ -1041,51 +1041,17 @@ public sealed partial class SshDeploymentService : IDeploymentService
 		};
 	}
 
+	// Die Prüfung gegen den Pin übernimmt SshConnectionSupport; ohne Pin wird jeder Hostschlüssel
+	// abgelehnt (TOFU ist im Deployment verboten).
 	private static void ConfigureHostKeyValidation(
 		SshClient client,
-		ServerConnectionSettings settings)
-	{
-		// Ohne Pin wird jeder Hostschlüssel abgelehnt (TOFU ist im Deployment verboten).
-		if (string.IsNullOrWhiteSpace(settings.ExpectedHostKeySha256))
-		{
-			client.HostKeyReceived += (_, eventArgs) => eventArgs.CanTrust = false;
-			return;
-		}
-
-		client.HostKeyReceived += (_, eventArgs) =>
-		{
-			eventArgs.CanTrust = MatchesExpectedHostKey(eventArgs.HostKey, settings.ExpectedHostKeySha256);
-		};
-	}
+		ServerConnectionSettings settings) =>
+		SshConnectionSupport.ConfigureHostKeyValidation(client, settings);
 
 	private static void ConfigureHostKeyValidation(
 		SftpClient client,
-		ServerConnectionSettings settings)
-	{
-		// Ohne Pin wird jeder Hostschlüssel abgelehnt (TOFU ist im Deployment verboten).
-		if (string.IsNullOrWhiteSpace(settings.ExpectedHostKeySha256))
-		{
-			client.HostKeyReceived += (_, eventArgs) => eventArgs.CanTrust = false;
-			return;
-		}
-
-		client.HostKeyReceived += (_, eventArgs) =>
-		{
-			eventArgs.CanTrust = MatchesExpectedHostKey(eventArgs.HostKey, settings.ExpectedHostKeySha256);
-		};
-	}
-
-	private static bool MatchesExpectedHostKey(byte[] hostKey, string expectedFingerprint)
-	{
-		if (!TryDecodeSha256Fingerprint(expectedFingerprint, out byte[] expected))
-		{
-			return false;
-		}
-
-		byte[] actual = SHA256.HashData(hostKey);
-		return actual.Length == expected.Length &&
-			CryptographicOperations.FixedTimeEquals(actual, (ReadOnlySpan<byte>)expected);
-	}
+		ServerConnectionSettings settings) =>
+		SshConnectionSupport.ConfigureHostKeyValidation(client, settings);
 
 	/// <summary>
 	/// Akzeptiert das übliche OpenSSH-Format <c>SHA256:base64</c>; die veraltete MD5-
