@@ -150,13 +150,13 @@ public sealed partial class SshDeploymentService : IDeploymentService
 			progress?.Report(new DeploymentProgress(5, "Prüfung", "Lokales PHP-Webverzeichnis wird geprüft."));
 			string publishFolder = Path.GetFullPath(profile.Application.LocalPublishFolder);
 			string marker = Path.Combine(publishFolder, "index.php");
-			string offlineSetupMarker = Path.Combine(publishFolder, "setup", "index.php");
+			string setupMarker = Path.Combine(publishFolder, "setup", "index.php");
 			if (!Directory.Exists(publishFolder))
 			{
 				return DeploymentResult.Failure(["Das lokale PHP-Webverzeichnis wurde nicht gefunden."]);
 			}
 
-			if (!File.Exists(marker) || !File.Exists(offlineSetupMarker))
+			if (!File.Exists(marker) || !File.Exists(setupMarker))
 			{
 				return DeploymentResult.Failure(["Das ausgewählte Verzeichnis ist kein TelraTor.Handkasse-PHP-Webpaket (index.php bzw. setup/index.php fehlt)."]);
 			}
@@ -517,8 +517,8 @@ public sealed partial class SshDeploymentService : IDeploymentService
 			string productionSettingsFile = ShellQuote(CombineRemote(profile.Application.RemoteTargetFolder, "appsettings.Production.json"));
 			string entryAssembly = ShellQuote(profile.Application.EntryAssembly);
 
-			SshCommand isolatedRuntimeProbe = client.RunCommand("dotnet --list-runtimes");
-			if (isolatedRuntimeProbe.ExitStatus != 0)
+			SshCommand runtimeProbe = client.RunCommand("dotnet --list-runtimes");
+			if (runtimeProbe.ExitStatus != 0)
 			{
 				throw new InvalidOperationException(
 					"Auf dem Zielserver ist keine verwendbare .NET-Laufzeit verfügbar.");
@@ -910,8 +910,7 @@ public sealed partial class SshDeploymentService : IDeploymentService
 			return null;
 		}
 
-		string siblingDirectory = CombineRemote(GetRemoteDirectory(configuredTarget), folderName);
-		return siblingDirectory;
+		return CombineRemote(GetRemoteDirectory(configuredTarget), folderName);
 	}
 
 	private static string? GetPublicApplicationFolderName(string publicUrl)
