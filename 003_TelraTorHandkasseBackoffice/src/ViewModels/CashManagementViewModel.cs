@@ -357,9 +357,9 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
             Description = Description.Trim(),
             ExpenseCategory = IsExpense ? SelectedExpenseCategory : null,
             PaymentMethod = IsExpense ? SelectedExpensePaymentMethod.Value : null,
-            Counterparty = IsExpense ? NullIfEmpty(Counterparty) : null,
-            ReceiptNumber = IsExpense ? NullIfEmpty(ReceiptNumber) : null,
-            Notes = NullIfEmpty(Notes)
+            Counterparty = IsExpense ? NullIfWhiteSpace(Counterparty) : null,
+            ReceiptNumber = IsExpense ? NullIfWhiteSpace(ReceiptNumber) : null,
+            Notes = NullIfWhiteSpace(Notes)
         };
 
         // An id of 0 means a new entry. NewEntryAsync resets it, and OpenEntryAsync sets it to the
@@ -407,7 +407,7 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
         {
             Amount = amount,
             TransactionDate = OpeningDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-            Notes = NullIfEmpty(OpeningNotes)
+            Notes = NullIfWhiteSpace(OpeningNotes)
         };
 
         // Whether to update or create is decided by the id from the last overview, not by
@@ -535,7 +535,7 @@ public sealed class CashManagementViewModel : ObservableObject, IAsyncActivatabl
     /// Whitespace-only text becomes null and other text is trimmed, so optional fields are never
     /// sent as blanks.
     /// </summary>
-    private static string? NullIfEmpty(string? value) =>
+    private static string? NullIfWhiteSpace(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     /// <summary>

@@ -27,7 +27,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
     /// Set once portal and payment settings have been fetched; cleared whenever the connection
     /// changes so the next activation loads them again.
     /// </summary>
-    private bool _paypalLoaded;
+    private bool _serverSettingsLoaded;
     private string _baseUrl;
     private string _apiToken;
     private UserDto? _selectedActingUser;
@@ -218,7 +218,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         catch (Exception exception)
         {
             PortalStatusText = exception.Message;
-            _paypalLoaded = false;
+            _serverSettingsLoaded = false;
         }
     }
 
@@ -304,9 +304,9 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
             return;
         }
         await LoadActingUsersAsync();
-        if (_paypalLoaded) return;
+        if (_serverSettingsLoaded) return;
         // Set before loading; a loader that fails clears it, so the next activation tries again.
-        _paypalLoaded = true;
+        _serverSettingsLoaded = true;
         await LoadPortalSettingsAsync();
         await LoadPayPalSettingsAsync();
     }
@@ -317,7 +317,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         ApiToken = _connectionService.GetApiToken() ?? string.Empty;
         StatusText = string.Empty;
         // Forces portal and payment settings to be fetched again on the next activation.
-        _paypalLoaded = false;
+        _serverSettingsLoaded = false;
     }
 
     private bool CanSave()
@@ -335,7 +335,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         var result = await _connectionService.CheckAsync();
         StatusText = result.Message;
         // Cleared before the callback so a failed check leaves nothing marked as loaded.
-        _paypalLoaded = false;
+        _serverSettingsLoaded = false;
         await _connectionChanged();
 
         if (!result.IsAuthorized)
@@ -347,7 +347,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         else
         {
             // Settings are only fetched when the check reports the token as authorized.
-            _paypalLoaded = true;
+            _serverSettingsLoaded = true;
             await LoadPortalSettingsAsync();
             await LoadActingUsersAsync();
             await LoadPayPalSettingsAsync();
@@ -409,7 +409,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
         catch (Exception exception)
         {
             PayPalStatusText = exception.Message;
-            _paypalLoaded = false;
+            _serverSettingsLoaded = false;
         }
     }
 
@@ -429,7 +429,7 @@ public sealed class SettingsViewModel : ObservableObject, IAsyncActivatable
             : "Konfiguration unvollständig";
         // Marks settings as loaded so the next activation does not overwrite the just-saved
         // values.
-        _paypalLoaded = true;
+        _serverSettingsLoaded = true;
     }
 
     private async Task TestPayPalAsync()
