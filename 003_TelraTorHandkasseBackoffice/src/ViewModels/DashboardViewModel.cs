@@ -83,9 +83,7 @@ public sealed class DashboardViewModel : ObservableObject
 
     private void UpdateDeploymentStatus(bool reachable, bool initialized, string? webVersion, int? schemaVersion, int? requiredSchemaVersion)
     {
-        // This minimum must stay in step with the "Mindestversion 0.6.0" text in DeploymentDetail
-        // below.
-        Version expected = new(0, 6, 0);
+        Version expected = HandkasseApiClient.MinimumApiVersion;
         // A missing or unparsable web version counts as out of date. "0.6.3-beta" is compared as
         // 0.6.3, so it passes.
         bool webCurrent = TryParseVersion(webVersion, out Version? actual) && actual!.CompareTo(expected) >= 0;
@@ -118,7 +116,7 @@ public sealed class DashboardViewModel : ObservableObject
         string schemaText = schemaVersion.HasValue
             ? $"DB-Schema {schemaVersion}{(requiredSchemaVersion.HasValue ? $" / erwartet {requiredSchemaVersion}" : string.Empty)}"
             : webCurrent ? "DB-Schema unbekannt" : "DB nach Web-Update prüfen";
-        DeploymentDetail = $"Web {webVersion ?? "unbekannt"} / Mindestversion 0.6.0 · {schemaText}";
+        DeploymentDetail = $"Web {webVersion ?? "unbekannt"} / Mindestversion {expected} · {schemaText}";
     }
 
     private static bool TryParseVersion(string? value, out Version version)

@@ -298,15 +298,13 @@ public sealed class MainWindowViewModel : ObservableObject
 
     private static void OpenFeedback()
     {
-        var owner = Application.Current?.MainWindow;
-        var window = new FeedbackWindow { Owner = owner };
+        var window = new FeedbackWindow { Owner = Application.Current?.MainWindow };
         window.ShowDialog();
     }
 
     private void OpenHelp()
     {
-        var currentTitle = SelectedNavigationItem?.Title;
-        _helpViewModel.SelectTopicForContext(currentTitle);
+        _helpViewModel.SelectTopicForContext(SelectedNavigationItem?.Title);
         // The selection is cleared before the help view is set, because SelectedNavigationItem
         // never assigns CurrentViewModel for null. Reversing the two lines would still show help,
         // but the list would keep an item marked.
